@@ -79,7 +79,7 @@ public class LauncherTests : IDisposable
     public void SecondStartOpensTheRunningInstanceInAnAppWindow()
     {
         Launch(DotNet, null);
-        (string url, int pid) = WaitForInstance();
+        string url = WaitForInstance().Url;
         string dryRun = Path.Combine(data, "window.txt");
         Process second = Launch(DotNet, dryRun);
         Assert.True(second.WaitForExit(30000));
