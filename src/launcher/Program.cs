@@ -24,7 +24,7 @@ internal static class Program
             string overridePath = Environment.GetEnvironmentVariable("KINO_DATA");
             if (!string.IsNullOrEmpty(overridePath)) return overridePath;
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Jaldalin");
+                BuildInfo.Name);
         }
     }
 
@@ -108,8 +108,7 @@ internal static class Program
         string profile = Path.Combine(DataDir, "window");
         string args = "--app=" + url
             + " --user-data-dir=" + Quote(profile)
-            + " --no-first-run --no-default-browser-check --autoplay-policy=no-user-gesture-required "
-            + "--start-maximized --disable-features=Translate --disable-session-crashed-bubble";
+            + " " + BuildInfo.WindowFlags;
         if (!string.IsNullOrEmpty(dryRun))
         {
             // Verification hook only: the command is written out, never run.
