@@ -164,20 +164,20 @@ internal static class Program
         string exe = Path.Combine(appDir, BuildInfo.Name + ".exe");
         for (int i = 0; i < 120; i++)
         {
-            bool created;
+            bool acquired;
             using (Mutex single = new Mutex(false, "Local\\" + BuildInfo.AppId + ".app"))
             {
                 try
                 {
-                    created = single.WaitOne(0);
+                    acquired = single.WaitOne(0);
                 }
                 catch (AbandonedMutexException)
                 {
-                    created = true;                    // the app exited uncleanly, which releases it
+                    acquired = true;                   // the app exited uncleanly, which releases it
                 }
-                if (created) single.ReleaseMutex();
+                if (acquired) single.ReleaseMutex();
             }
-            if (created)
+            if (acquired)
             {
                 Log("update: the app has closed");
                 break;
